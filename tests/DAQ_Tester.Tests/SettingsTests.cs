@@ -1,0 +1,25 @@
+using System.IO;
+using Xunit;
+
+namespace DAQ_Tester.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void BoxesShowConfigIniAndClosingWritesItBack()
+        {
+            string[] config = { "Timeout=1500", "RemoteIP=127.0.0.1", "LocalIP=127.0.0.1", "StartCmd=GO 1", "StopCmd=GO 0", "DaqFile=a.daq", "ScriptFile=s.txt" };
+            string dir;
+            using (var host = new FormHost(config))
+            {
+                dir = host.Dir;
+                Assert.Equal("1500", host.Text("m_timeout"));
+                Assert.Equal("GO 0", host.Text("txtStopDaqCommand"));
+                Assert.Equal("s.txt", host.Text("txtFileName"));
+                host.SetText("txtRemoteIP", "127.0.0.2");
+            }
+            config[1] = "RemoteIP=127.0.0.2";
+            Assert.Equal(config, File.ReadAllLines(Path.Combine(dir, "config.ini")));
+        }
+    }
+}
