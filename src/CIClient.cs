@@ -169,6 +169,8 @@ namespace DAQ_Tester
                 {
                     m_thread = null;
                     m_filename = x_filename;
+                    // A run that ended by itself left the event set; a stop must wait for this run.
+                    m_event.Reset();
 
                     //start run thread
                     m_thread = new Thread(() => RunThreadCIRun())

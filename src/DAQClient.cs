@@ -110,6 +110,9 @@ namespace DAQ_Tester
                 {
                     m_thread = null;
                     m_DAQfilename = x_filename;
+                    // An acquisition that ended by its timeout left the event set; a stop must wait for
+                    // this one.
+                    m_event.Reset();
                     // The file name is stored before the thread starts because the thread reads it
                     // from the field.
                     m_thread = new Thread(new ThreadStart(RunThreadRXFileDAQ))
@@ -183,6 +186,8 @@ namespace DAQ_Tester
                     }
                     catch (SocketException)
                     {
+                        // A failed receive adds nothing to the count.
+                        l_Lenght = 0;
                         if (!m_stop)
                         {
                             OnTimeoutFileDAQ?.Invoke();

@@ -43,11 +43,11 @@ namespace DAQ_Tester
 				m_timeoutFileDAQ = true;
 			};
 
-			// The client may call back from another thread; Invoke runs the append on the UI
-			// thread and blocks the caller until it is done.
+			// The client may call back from another thread; BeginInvoke posts the append to the UI
+			// thread without waiting, since a stop holds the UI thread until the run thread ends.
 			m_ciClient.OnLog = (x_text) =>
 			{
-				Invoke((MethodInvoker)delegate
+				BeginInvoke((MethodInvoker)delegate
 				{
 					txtLog.AppendText(x_text);
 				});
@@ -56,7 +56,7 @@ namespace DAQ_Tester
 
 			m_ciClient.OnRunEnd = () =>
 			{
-				Invoke((MethodInvoker)delegate
+				BeginInvoke((MethodInvoker)delegate
 				{
 					OnRunEnd();
 				});

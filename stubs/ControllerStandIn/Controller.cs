@@ -51,33 +51,39 @@ namespace ControllerStandIn
             new Thread(x_body) { IsBackground = true }.Start();
         }
 
-        // One command client at a time; a new one is accepted after each disconnect.
+        // Each command client is served on a thread of its own.
         private void ServeCommands()
         {
             while (true)
             {
-                try
+                TcpClient client = m_commandListener.AcceptTcpClient();
+                Run(() => Serve(client));
+            }
+        }
+
+        private void Serve(TcpClient x_client)
+        {
+            try
+            {
+                using (x_client)
+                using (var udp = new UdpClient(new IPEndPoint(m_ip, 0)))
                 {
-                    using (TcpClient client = m_commandListener.AcceptTcpClient())
-                    using (var udp = new UdpClient(new IPEndPoint(m_ip, 0)))
+                    NetworkStream stream = x_client.GetStream();
+                    var reader = new StreamReader(stream, Encoding.ASCII);
+                    var logEndPoint = new IPEndPoint(((IPEndPoint)x_client.Client.RemoteEndPoint).Address, _LOG_PORT);
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
                     {
-                        NetworkStream stream = client.GetStream();
-                        var reader = new StreamReader(stream, Encoding.ASCII);
-                        var logEndPoint = new IPEndPoint(((IPEndPoint)client.Client.RemoteEndPoint).Address, _LOG_PORT);
-                        string line;
-                        while ((line = reader.ReadLine()) != null)
-                        {
-                            byte[] reply = Encoding.ASCII.GetBytes(Reply(line));
-                            stream.Write(reply, 0, reply.Length);
-                            byte[] log = Encoding.ASCII.GetBytes("Command '" + line + "' done\r\n");
-                            udp.Send(log, log.Length, logEndPoint);
-                        }
+                        byte[] reply = Encoding.ASCII.GetBytes(Reply(line));
+                        stream.Write(reply, 0, reply.Length);
+                        byte[] log = Encoding.ASCII.GetBytes("Command '" + line + "' done\r\n");
+                        udp.Send(log, log.Length, logEndPoint);
                     }
                 }
-                catch (Exception e)
-                {
-                    Console.WriteLine("Command client dropped: " + e.Message);
-                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Command client dropped: " + e.Message);
             }
         }
 
