@@ -45,9 +45,12 @@ namespace DAQ_Tester
 
 			// The client may call back from another thread; BeginInvoke posts the append to the UI
 			// thread without waiting, since a stop holds the UI thread until the run thread ends.
+			// On the UI thread the append is done at once, so the log keeps the order of events.
 			m_ciClient.OnLog = (x_text) =>
 			{
-				BeginInvoke((MethodInvoker)delegate
+				if (!InvokeRequired)
+					txtLog.AppendText(x_text);
+				else BeginInvoke((MethodInvoker)delegate
 				{
 					txtLog.AppendText(x_text);
 				});

@@ -93,6 +93,8 @@ namespace DAQ_Tester.Tests
                 Assert.NotEqual("", host.Text("txtDAQFileNbWord"));
                 host.Click("butStartFileDAQ");
                 Assert.Equal("DAQ stopped...", host.Text("txtMessage"));
+                string log = host.Text("txtLog");
+                Assert.True(log.IndexOf("UT1_EnReadout 0") < log.IndexOf("**** DAQ stopped"), log);
                 AssertFileMatchesCount(host);
             }
         }
