@@ -35,15 +35,25 @@ namespace DAQ_Tester.Tests
             Directory.SetCurrentDirectory(Dir);
 
             var shown = new ManualResetEventSlim();
+            Exception error = null;
             m_thread = new Thread(() =>
             {
-                Form = new MainForm();
-                Form.Shown += (s, e) => shown.Set();
-                Application.Run(Form);
+                try
+                {
+                    Form = new MainForm();
+                    Form.Shown += (s, e) => shown.Set();
+                    Application.Run(Form);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                    shown.Set();
+                }
             }) { IsBackground = true };
             m_thread.SetApartmentState(ApartmentState.STA);
             m_thread.Start();
             Assert.True(shown.Wait(_WAIT_MS), "the main window did not open");
+            Assert.Null(error);
         }
 
         /// <summary>Starts the controller stand-in on 127.0.0.1, once for all tests.</summary>
