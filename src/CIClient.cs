@@ -53,6 +53,7 @@ namespace DAQ_Tester
             }
             catch (Exception e)
             {
+                m_socketCI?.Close();
                 throw new Exception("CI Client TCP connect failed from exception (" + e.Message + ")");
             }
         }
@@ -109,6 +110,7 @@ namespace DAQ_Tester
             int cnt = x_loop;
             bool ret = true;
             int numbytes = 0;
+            bool endSeen = false;
             do
             {
                 try
@@ -138,11 +140,10 @@ namespace DAQ_Tester
                     // After [END], cnt is held at 1, so the loop exits on the next silent receive.
                     // For example, [END] then no more data gives one extra wait of up to 200 ms.
                     if (lines.Length >= 2 && lines[lines.Length - 2].Contains("[END]"))
-                        cnt = 1;
+                        endSeen = true;
                     else if (lines.Length >= 1 && lines[lines.Length - 1].Contains("[END]"))
-                        cnt = 1;
-                    else if (cnt != 1)
-                        cnt = x_loop;
+                        endSeen = true;
+                    cnt = endSeen ? 1 : x_loop;
                 }
                 else
                 {
@@ -219,7 +220,7 @@ namespace DAQ_Tester
             // The flag is reset here, so a stop requested before the thread starts has no effect.
             m_stop = false;
 
-            string[] commands = File.ReadAllLines(m_filename);
+            string[] commands;
 
             char[] delimiterChars = { ' ', '\t' };
             // This starts true so that the first command is sent without the pause between
@@ -231,6 +232,8 @@ namespace DAQ_Tester
 
             try
             {
+                // Read inside the try, so an unreadable file ends the run like any other error.
+                commands = File.ReadAllLines(m_filename);
                 for (int l = 0; l < commands.Length; l++)
                 {
                     // Leading blanks are trimmed, so indented comment and Delay lines are still
@@ -299,6 +302,7 @@ namespace DAQ_Tester
             }
             catch (Exception e)
             {
+                opened = true;
                 OnLog?.Invoke("\r\n**** ERR: CI Run Thread exception '" + e.Message + "' ****\r\n");
             }
 

@@ -25,6 +25,7 @@ namespace DAQ_Tester
         private byte[] m_rxBuffer;
         private bool m_stop;
         private string m_DAQfilename;
+        private Exception m_error;
         /// <summary>
         /// The recent rate is recomputed once every m_averaging + 1 loop passes, since the counter
         /// runs 0..4 before resetting.
@@ -73,6 +74,7 @@ namespace DAQ_Tester
             }
             catch (Exception ex)
             {
+                m_socketRX_DAQ?.Close();
                 throw new Exception("DAQ Client TCP connect failed from exception (" + ex.Message + ")");
             }
         }
@@ -113,6 +115,7 @@ namespace DAQ_Tester
                     // An acquisition that ended by its timeout left the event set; a stop must wait for
                     // this one.
                     m_event.Reset();
+                    m_error = null;
                     // The file name is stored before the thread starts because the thread reads it
                     // from the field.
                     m_thread = new Thread(new ThreadStart(RunThreadRXFileDAQ))
@@ -129,8 +132,8 @@ namespace DAQ_Tester
         }
 
         /// <summary>
-        /// Waits without a timeout for the thread to signal completion; if the thread ended by an
-        /// exception before Set, this call blocks forever.
+        /// Waits without a timeout for the thread to signal completion, then throws the exception
+        /// that ended the thread, if any. A second call does nothing.
         /// </summary>
         public void StopFileDAQ()
         {
@@ -144,6 +147,9 @@ namespace DAQ_Tester
                     // already finishing.
                     m_thread.Abort();
                     m_thread.Join();
+                    m_thread = null;
+                    if (m_error != null)
+                        throw m_error;
                 }
             }
             catch (Exception ex)
@@ -179,9 +185,11 @@ namespace DAQ_Tester
                 {
                     try
                     {
-                        // Receive returns 0 once the remote side closes, which leaves the loop
-                        // spinning with no data until stopped.
+                        // Receive returns 0 once the remote side closes, which ends the loop
+                        // like a failed receive.
                         l_Lenght = m_socketRX_DAQ.Receive(m_rxBuffer);
+                        if (l_Lenght == 0)
+                            throw new SocketException((int)SocketError.ConnectionReset);
                         bf.Write(m_rxBuffer, 0, l_Lenght);
                     }
                     catch (SocketException)
@@ -225,22 +233,27 @@ namespace DAQ_Tester
             catch (Exception ex)
             {
                 bf?.Close();
-                throw new Exception("RX DAQ Thread exception (" + ex.Message + ")");
+                // Kept for StopFileDAQ, since an exception thrown on this thread would end the
+                // process.
+                m_error = new Exception("RX DAQ Thread exception (" + ex.Message + ")");
+                m_event.Set();
+                return;
             }
-            //Reduce timeout for last receive
-            m_socketRX_DAQ.ReceiveTimeout = 20;
             bool l_receiveFinished = false;
             while (!l_receiveFinished)
             {
                 try
                 {
+                    //Reduce timeout for last receive
+                    m_socketRX_DAQ.ReceiveTimeout = 20;
                     l_Lenght = m_socketRX_DAQ.Receive(m_rxBuffer);
                     if (l_Lenght == 0)
                         l_receiveFinished = true;
                     else
                         bf.Write(m_rxBuffer, 0, l_Lenght);
                 }
-                catch (SocketException)
+                // Closing the window during an acquisition disposes the socket under this thread.
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
                 {
                     l_receiveFinished = true;
                 }

@@ -79,6 +79,9 @@ namespace DAQ_Tester
 		{
 			// The logger window may never have been opened, hence the null check.
 			m_udp?.Close();
+			// A running script still uses the command client, so it is stopped first.
+			if (butStartFileDAQ.Text == "Abort")
+				m_ciClient.StopCIRun();
 			m_daqClient.Disconnect();
 			m_ciClient.Disconnect();
 
@@ -140,6 +143,7 @@ namespace DAQ_Tester
 		private void GuiStartDaq() {
 			butStartFileDAQ.Text = "Stop DAQ";
 			butConnect.Enabled = false;
+			butRun.Enabled = false;
 			m_timeoutFileDAQ = false;
 			txtMessage.Text = "DAQ started ...";
 
@@ -176,15 +180,14 @@ namespace DAQ_Tester
 		private void SaveIniFile() {
 			string fileName = "./config.ini";
 
-			if (!File.Exists(fileName)) {
-				SetAllDefaultConfig(Inifile.TIMEOUT);
-				return;
-			}
-			string[] strs = File.ReadAllLines(fileName);
+			string[] strs = File.Exists(fileName) ? File.ReadAllLines(fileName) : new string[0];
 
-			// check inifile
-			if (strs.Length != (int)Inifile.NB)
-				return;
+			// A missing file, or one with the wrong line count, is written whole from the boxes.
+			if (strs.Length != (int)Inifile.NB) {
+				strs = new string[(int)Inifile.NB];
+				for (var ii = Inifile.TIMEOUT; ii < Inifile.NB; ++ii)
+					strs[(int)ii] = m_iniFileIds[(int)ii] + getTextBox(ii).Text;
+			}
 
 			// copy header
 			string[] strsw = new string[(int)Inifile.NB];
@@ -339,8 +342,8 @@ namespace DAQ_Tester
 			try
 			{
 				// Starting sends the start command before opening the file, and stopping sends the
-				// stop command before closing it. An error in either step leaves the buttons as
-				// they are.
+				// stop command before closing it. An error in starting returns the buttons to idle;
+				// one in stopping leaves Stop DAQ to be clicked again.
 				if (butStartFileDAQ.Text == _butStartDAQ)
 				{
 					// timeout
@@ -361,6 +364,7 @@ namespace DAQ_Tester
 					}
 					catch (Exception ee)
 					{
+						GuiStopDaq(ee.Message);
 						MessageBox.Show(ee.Message, "Error", MessageBoxButtons.OK);
 						return;
 					}
@@ -370,8 +374,8 @@ namespace DAQ_Tester
 				}
 				else
 				{
-					// Buttons are disabled before stopping; GuiStopDaq re-enables them only on
-					// success.
+					// Buttons are disabled before stopping; GuiStopDaq re-enables them on success,
+					// and on an error they come back as they were, so the stop can be retried.
 					butStartFileDAQ.Enabled = false;
 					butRun.Enabled = false;
 					butSend.Enabled = false;
@@ -385,6 +389,9 @@ namespace DAQ_Tester
 					}
 					catch (Exception ee)
 					{
+						butStartFileDAQ.Enabled = true;
+						butSend.Enabled = true;
+						butHelp.Enabled = true;
 						MessageBox.Show(ee.Message, "Error", MessageBoxButtons.OK);
 						return;
 					}

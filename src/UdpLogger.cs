@@ -33,6 +33,8 @@ namespace DAQ_Tester
         public UdpLogger(string x_localIP, string x_remoteIP, ushort x_port)
         {
             InitializeComponent();
+            // The receive thread appends through Invoke, which needs the window handle.
+            CreateHandle();
             IsShown = false;
             Connect(x_localIP, x_remoteIP, x_port);
             StartLog();
@@ -82,11 +84,10 @@ namespace DAQ_Tester
             {
                 var localEndPoint = new IPEndPoint(new IPAddress(l_ipLocal), x_port);
 
-                // Port 0 in the connected endpoint leaves the remote port open; Connect still
-                // filters datagrams by the remote address.
+                // Only the remote address is known, not its port, so the receive loop filters
+                // datagrams by address; a socket can't be connected to port 0.
                 m_riep = new IPEndPoint(new IPAddress(l_ipRemote), 0);
                 m_udp = new UdpClient(localEndPoint);
-                m_udp.Connect(m_riep);
 
             }
             catch (Exception ex)
@@ -178,6 +179,8 @@ namespace DAQ_Tester
                         // Blocks until a datagram arrives; every exception, including the one from
                         // closing the socket, is swallowed and the loop rechecks m_stop.
                         Byte[] recv = m_udp.Receive(ref remoteEndPoint);
+                        if (!remoteEndPoint.Address.Equals(m_riep.Address))
+                            continue;
                         string l_returnData = Encoding.ASCII.GetString(recv);
                         // The TextBox may only be touched on the UI thread; Invoke blocks this
                         // thread until the append is done, so it can throw while the form is

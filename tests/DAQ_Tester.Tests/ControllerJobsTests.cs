@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -89,6 +92,8 @@ namespace DAQ_Tester.Tests
             {
                 host.Click("butStartFileDAQ");
                 Assert.Equal("Stop DAQ", host.Text("butStartFileDAQ"));
+                host.Click("butRun");
+                Assert.Equal("Stop DAQ", host.Text("butStartFileDAQ"));
                 Thread.Sleep(1500);
                 Assert.NotEqual("", host.Text("txtDAQFileNbWord"));
                 host.Click("butStartFileDAQ");
@@ -117,6 +122,62 @@ namespace DAQ_Tester.Tests
                 Thread.Sleep(500);
                 host.Click("butStartFileDAQ");
                 AssertFileMatchesCount(host);
+
+                // The board drops the data connection: it closes it when another data client connects.
+                host.Click("butStartFileDAQ");
+                Thread.Sleep(500);
+                new TcpClient("127.0.0.1", 50001).Close();
+                host.WaitFor("txtMessage", "Timeout");
+                AssertFileMatchesCount(host);
+            }
+        }
+
+        [Fact]
+        public void ADaqFileThatCannotBeOpenedIsReportedAtStopAndTheStopCanBeRetried()
+        {
+            using (var host = Connected())
+            {
+                host.SetText("txtDAQFileName", Path.Combine("missing", "test.daq"));
+                host.Click("butStartFileDAQ");
+                host.ClickToError("butStartFileDAQ");
+                Assert.True(host.On(() => host.Form.Controls["butStartFileDAQ"].Enabled));
+                host.Click("butStartFileDAQ");
+                Assert.Equal("DAQ stopped...", host.Text("txtMessage"));
+            }
+        }
+
+        [Fact]
+        public void ClosingTheWindowDuringAnAcquisitionOrAScriptEndsCleanly()
+        {
+            string dir;
+            using (var host = Connected())
+            {
+                dir = host.Dir;
+                host.Click("butStartFileDAQ");
+                Thread.Sleep(500);
+            }
+            Thread.Sleep(500);
+            byte[] data = File.ReadAllBytes(Path.Combine(dir, "test.daq"));
+            for (int i = 0; i < data.Length; i += 4)
+                Assert.Equal((uint)(i / 4), BitConverter.ToUInt32(data, i));
+
+            // The board's UDP log shows the commands in the order they arrived.
+            using (var boardLog = new UdpClient(new IPEndPoint(IPAddress.Loopback, 50005)))
+            {
+                using (var host = Connected())
+                {
+                    // The first line also ends the stream that the closed acquisition left on.
+                    File.WriteAllLines(Path.Combine(host.Dir, "script.txt"), new[] { "UT1_EnReadout 0", "Delay 500", "help" });
+                    host.Click("butRun");
+                    host.WaitFor("txtLog", "Delay 500");
+                }
+                boardLog.Client.ReceiveTimeout = 5000;
+                IPEndPoint from = null;
+                string line, lines = "";
+                do
+                    lines += line = Encoding.ASCII.GetString(boardLog.Receive(ref from));
+                while (!line.Contains("COM_DaqDisconnect"));
+                Assert.Equal("Command 'UT1_EnReadout 0' done\r\nCommand '' done\r\nCommand 'COM_DaqDisconnect' done\r\n", lines);
             }
         }
 
@@ -147,6 +208,14 @@ namespace DAQ_Tester.Tests
                 string log = host.Text("txtLog");
                 Assert.DoesNotContain("COM_DaqDisconnect", log);
                 Assert.DoesNotContain("End of Script", log);
+
+                using (File.Open(Path.Combine(host.Dir, "script.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    host.Click("butRun");
+                    host.WaitFor("txtLog", "**** ERR: CI Run Thread exception");
+                    host.WaitFor("butStartFileDAQ", "Start DAQ");
+                }
+                Assert.DoesNotContain("End of Script", host.Text("txtLog"));
             }
         }
 
@@ -192,6 +261,13 @@ namespace DAQ_Tester.Tests
                     Assert.Matches(@"\d:\d\d: Command 'help' done", host.Text("txtLog", logger));
                     host.On(() => { logger.Close(); return 0; });
                 }
+
+                // A datagram that comes before the window is shown.
+                Form early = host.On(() => new UdpLogger("127.0.0.1", "127.0.0.1", 50005));
+                using (var board = new UdpClient())
+                    board.Send(new byte[] { (byte)'x', 10 }, 2, "127.0.0.1", 50005);
+                host.WaitFor("txtLog", ": x", early);
+                host.On(() => { early.Show(); early.Close(); return 0; });
             }
         }
     }

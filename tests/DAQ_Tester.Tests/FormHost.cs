@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
@@ -84,6 +85,18 @@ namespace DAQ_Tester.Tests
             while (!Text(x_control, x_form).Contains(x_part))
             {
                 Assert.True(DateTime.Now < end, "timed out waiting for '" + x_part + "' in " + x_control);
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Clicks without waiting, then closes the "Error" message box that the click shows.</summary>
+        public void ClickToError(string x_control)
+        {
+            Form.BeginInvoke((MethodInvoker)(() => ((Button)Form.Controls[x_control]).PerformClick()));
+            DateTime end = DateTime.Now.AddMilliseconds(_WAIT_MS);
+            while (!On(() => { Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Error"); box?.Close(); return box != null; }))
+            {
+                Assert.True(DateTime.Now < end, "no error message after clicking " + x_control);
                 Thread.Sleep(50);
             }
         }
