@@ -232,7 +232,14 @@ namespace DAQ_Tester
             }
             catch (Exception ex)
             {
-                bf?.Close();
+                try
+                {
+                    // After a failed write, closing fails again on the bytes still buffered.
+                    bf?.Close();
+                }
+                catch (IOException)
+                {
+                }
                 // Kept for StopFileDAQ, since an exception thrown on this thread would end the
                 // process.
                 m_error = new Exception("RX DAQ Thread exception (" + ex.Message + ")");

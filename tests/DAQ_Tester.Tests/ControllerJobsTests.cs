@@ -137,12 +137,17 @@ namespace DAQ_Tester.Tests
         {
             using (var host = Connected())
             {
-                host.SetText("txtDAQFileName", Path.Combine("missing", "test.daq"));
-                host.Click("butStartFileDAQ");
-                host.ClickToError("butStartFileDAQ");
-                Assert.True(host.On(() => host.Form.Controls["butStartFileDAQ"].Enabled));
-                host.Click("butStartFileDAQ");
-                Assert.Equal("DAQ stopped...", host.Text("txtMessage"));
+                // A file that can't be opened, then one that can't be written.
+                foreach (string file in new[] { Path.Combine("missing", "test.daq"), "/dev/full" })
+                {
+                    host.SetText("txtDAQFileName", file);
+                    host.Click("butStartFileDAQ");
+                    Thread.Sleep(500);
+                    host.ClickToError("butStartFileDAQ");
+                    Assert.True(host.On(() => host.Form.Controls["butStartFileDAQ"].Enabled));
+                    host.Click("butStartFileDAQ");
+                    Assert.Equal("DAQ stopped...", host.Text("txtMessage"));
+                }
             }
         }
 
