@@ -220,8 +220,6 @@ namespace DAQ_Tester
             // The flag is reset here, so a stop requested before the thread starts has no effect.
             m_stop = false;
 
-            string[] commands;
-
             char[] delimiterChars = { ' ', '\t' };
             // This starts true so that the first command is sent without the pause between
             // commands.
@@ -233,7 +231,7 @@ namespace DAQ_Tester
             try
             {
                 // Read inside the try, so an unreadable file ends the run like any other error.
-                commands = File.ReadAllLines(m_filename);
+                string[] commands = File.ReadAllLines(m_filename);
                 for (int l = 0; l < commands.Length; l++)
                 {
                     // Leading blanks are trimmed, so indented comment and Delay lines are still

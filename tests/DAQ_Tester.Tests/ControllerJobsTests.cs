@@ -76,13 +76,19 @@ namespace DAQ_Tester.Tests
             }
         }
 
-        private static void AssertFileMatchesCount(FormHost host)
+        private static byte[] AssertFileHoldsTheStream(string x_dir)
         {
-            byte[] data = File.ReadAllBytes(Path.Combine(host.Dir, "test.daq"));
+            byte[] data = File.ReadAllBytes(Path.Combine(x_dir, "test.daq"));
             Assert.True(data.Length > 0);
-            Assert.Equal((data.Length / 4).ToString(), host.Text("txtDAQFileNbWord"));
             for (int i = 0; i < data.Length; i += 4)
                 Assert.Equal((uint)(i / 4), BitConverter.ToUInt32(data, i));
+            return data;
+        }
+
+        private static void AssertFileMatchesCount(FormHost host)
+        {
+            byte[] data = AssertFileHoldsTheStream(host.Dir);
+            Assert.Equal((data.Length / 4).ToString(), host.Text("txtDAQFileNbWord"));
         }
 
         [Fact]
@@ -162,9 +168,7 @@ namespace DAQ_Tester.Tests
                 Thread.Sleep(500);
             }
             Thread.Sleep(500);
-            byte[] data = File.ReadAllBytes(Path.Combine(dir, "test.daq"));
-            for (int i = 0; i < data.Length; i += 4)
-                Assert.Equal((uint)(i / 4), BitConverter.ToUInt32(data, i));
+            AssertFileHoldsTheStream(dir);
 
             // The board's UDP log shows the commands in the order they arrived.
             using (var boardLog = new UdpClient(new IPEndPoint(IPAddress.Loopback, 50005)))
