@@ -85,7 +85,7 @@ namespace DAQ_Tester
                 var localEndPoint = new IPEndPoint(new IPAddress(l_ipLocal), x_port);
 
                 // Only the remote address is known, not its port, so the receive loop filters
-                // datagrams by address; a socket can't be connected to port 0.
+                // datagrams by address; connecting to port 0 fails on Windows.
                 m_riep = new IPEndPoint(new IPAddress(l_ipRemote), 0);
                 m_udp = new UdpClient(localEndPoint);
 
