@@ -250,7 +250,7 @@ namespace DAQ_Tester
 		private TextBox getTextBox(Inifile x_index) {
 			TextBox tb = null;
 			switch (x_index) {
-				case Inifile.TIMEOUT: tb = m_timeout; break;
+				case Inifile.TIMEOUT: tb = txtTimeout; break;
 
 				case Inifile.REMOTE_IP: tb = txtRemoteIP; break;
 				case Inifile.LOCAL_IP: tb = txtLocalIP; break;
@@ -286,7 +286,7 @@ namespace DAQ_Tester
 
 		private void SetDefaultConfig(Inifile x_index) {
 			switch (x_index) {
-				case Inifile.TIMEOUT: m_timeout.Text = "1000"; break;
+				case Inifile.TIMEOUT: txtTimeout.Text = "1000"; break;
 
 				case Inifile.REMOTE_IP: txtRemoteIP.Text = "10.195.50.79"; break;
 				case Inifile.LOCAL_IP: txtLocalIP.Text = "10.194.51.80"; break;
@@ -350,7 +350,7 @@ namespace DAQ_Tester
 					ushort usTimeout;
 					// The timeout must parse as 0..65535 ms. Otherwise nothing is sent and the
 					// outer catch shows the message.
-					if (!ushort.TryParse(m_timeout.Text, out usTimeout))
+					if (!ushort.TryParse(txtTimeout.Text, out usTimeout))
 						throw new ArgumentException("Timeout is invalid (wrong Uint16)");
 
 					//---
@@ -566,7 +566,7 @@ namespace DAQ_Tester
             this.label17 = new System.Windows.Forms.Label();
             this.label18 = new System.Windows.Forms.Label();
             this.label2 = new System.Windows.Forms.Label();
-            this.m_timeout = new System.Windows.Forms.TextBox();
+            this.txtTimeout = new System.Windows.Forms.TextBox();
             this.txtMessage = new System.Windows.Forms.TextBox();
             this.label3 = new System.Windows.Forms.Label();
             this.txtLog = new System.Windows.Forms.TextBox();
@@ -702,13 +702,13 @@ namespace DAQ_Tester
             this.label2.TabIndex = 8;
             this.label2.Text = "Timeout (ms):";
             // 
-            // m_timeout
+            // txtTimeout
             // 
-            this.m_timeout.Location = new System.Drawing.Point(91, 369);
-            this.m_timeout.Name = "m_timeout";
-            this.m_timeout.Size = new System.Drawing.Size(70, 20);
-            this.m_timeout.TabIndex = 9;
-            this.m_timeout.Text = "2000";
+            this.txtTimeout.Location = new System.Drawing.Point(91, 369);
+            this.txtTimeout.Name = "txtTimeout";
+            this.txtTimeout.Size = new System.Drawing.Size(70, 20);
+            this.txtTimeout.TabIndex = 9;
+            this.txtTimeout.Text = "2000";
             // 
             // txtMessage
             // 
@@ -871,7 +871,7 @@ namespace DAQ_Tester
             this.Controls.Add(this.label3);
             this.Controls.Add(this.label5);
             this.Controls.Add(this.label16);
-            this.Controls.Add(this.m_timeout);
+            this.Controls.Add(this.txtTimeout);
             this.Controls.Add(this.label2);
             this.Controls.Add(this.txtLocalIP);
             this.Controls.Add(this.label7);
@@ -935,7 +935,7 @@ namespace DAQ_Tester
 		private const string _butStartDAQ = "Start DAQ";
 		private const string _butConnect = "Connect";
 		private const string _butRun = "Run";
-		private TextBox m_timeout;
+		private TextBox txtTimeout;
 		private TextBox txtMessage;
 		private Label label3;
 		private TextBox txtLog;

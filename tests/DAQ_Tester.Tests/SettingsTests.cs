@@ -14,7 +14,7 @@ namespace DAQ_Tester.Tests
             using (var host = new FormHost(config))
             {
                 dir = host.Dir;
-                Assert.Equal("1500", host.Text("m_timeout"));
+                Assert.Equal("1500", host.Text("txtTimeout"));
                 Assert.Equal("GO 0", host.Text("txtStopDaqCommand"));
                 Assert.Equal("s.txt", host.Text("txtFileName"));
                 host.SetText("txtRemoteIP", "127.0.0.2");
