@@ -27,10 +27,10 @@ namespace DAQ_Tester
         private string m_DAQfilename;
         private Exception m_error;
         /// <summary>
-        /// The recent rate is recomputed once every m_averaging + 1 loop passes, since the counter
+        /// The recent rate is recomputed once every _AVERAGING + 1 loop passes, since the counter
         /// runs 0..4 before resetting.
         /// </summary>
-        private const byte m_averaging = 4;
+        private const byte _AVERAGING = 4;
 
         /// <summary>
         /// Counts 4-byte words, not bytes; multiply by 4 for the byte total.
@@ -167,7 +167,7 @@ namespace DAQ_Tester
             ulong rxData_prev = 0;
             byte l_averagingCount = 0;
             DateTime l_avgTimeStart, l_TimeStart;
-            int l_Lenght = 0;
+            int l_Length = 0;
             RxCounterFileDAQ = 0;
             m_stop = false;
             l_TimeStart = DateTime.Now;
@@ -187,15 +187,15 @@ namespace DAQ_Tester
                     {
                         // Receive returns 0 once the remote side closes, which ends the loop
                         // like a failed receive.
-                        l_Lenght = m_socketRX_DAQ.Receive(m_rxBuffer);
-                        if (l_Lenght == 0)
+                        l_Length = m_socketRX_DAQ.Receive(m_rxBuffer);
+                        if (l_Length == 0)
                             throw new SocketException((int)SocketError.ConnectionReset);
-                        bf.Write(m_rxBuffer, 0, l_Lenght);
+                        bf.Write(m_rxBuffer, 0, l_Length);
                     }
                     catch (SocketException)
                     {
                         // A failed receive adds nothing to the count.
-                        l_Lenght = 0;
+                        l_Length = 0;
                         if (!m_stop)
                         {
                             OnTimeoutFileDAQ?.Invoke();
@@ -205,12 +205,12 @@ namespace DAQ_Tester
 
                     // A length not divisible by 4 loses its trailing bytes from the count, e.g.
                     // 1471 bytes adds 367 words.
-                    RxCounterFileDAQ += (uint)(l_Lenght/4);
+                    RxCounterFileDAQ += (uint)(l_Length/4);
                     ElapsedTimeFileDAQ = DateTime.Now - l_TimeStart;
                     // Bytes divided by milliseconds gives about KB/s, e.g. 4,000,000 bytes in 2000
                     // ms gives 2000.
                     XferRateFileDAQ = (uint)(RxCounterFileDAQ*4 / ElapsedTimeFileDAQ.TotalMilliseconds);    //1 ms -> Byte/ms == KByte/s
-                    if (l_averagingCount == m_averaging)
+                    if (l_averagingCount == _AVERAGING)
                     {
                         TimeSpan l_avgElapsedTime = DateTime.Now - l_avgTimeStart;
                         // Rate over the last window only: bytes since the previous window divided
@@ -253,11 +253,11 @@ namespace DAQ_Tester
                 {
                     //Reduce timeout for last receive
                     m_socketRX_DAQ.ReceiveTimeout = 20;
-                    l_Lenght = m_socketRX_DAQ.Receive(m_rxBuffer);
-                    if (l_Lenght == 0)
+                    l_Length = m_socketRX_DAQ.Receive(m_rxBuffer);
+                    if (l_Length == 0)
                         l_receiveFinished = true;
                     else
-                        bf.Write(m_rxBuffer, 0, l_Lenght);
+                        bf.Write(m_rxBuffer, 0, l_Length);
                 }
                 // Closing the window during an acquisition disposes the socket under this thread.
                 catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
