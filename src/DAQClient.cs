@@ -57,7 +57,7 @@ namespace DAQ_Tester
             byte[] l_ip = new byte[l_ipparsed.Length];
 
 
-            //Check IP fla IP address using IPv4. each byte is 0 to 255.
+            //Check the IP address: each byte is 0 to 255.
             for (byte e = 0; e < l_ipparsed.Length; e++)
             {
                 if (!byte.TryParse(l_ipparsed[e], out l_ip[e]))
@@ -85,7 +85,7 @@ namespace DAQ_Tester
             {
                 if (IsConnected)
                 {
-                    m_socketRX_DAQ?.Close();  // notice the null-conditional operator ?
+                    m_socketRX_DAQ?.Close();
                     IsConnected = false;
                 }
             }

@@ -62,7 +62,7 @@ namespace DAQ_Tester
         {
             string[] l_ipLocalParsed = x_localIP.Split('.');
             byte[] l_ipLocal = new byte[l_ipLocalParsed.Length];
-            //Check IP fla IP address using IPv4. each byte is 0 to 255.
+            //Check the IP address: each byte is 0 to 255.
             for (byte e = 0; e < l_ipLocalParsed.Length; e++)
             {
                 if (!byte.TryParse(l_ipLocalParsed[e], out l_ipLocal[e]))
@@ -73,7 +73,7 @@ namespace DAQ_Tester
             var m_localIP = new IPAddress(l_ipLocal);
             string[] l_ipRemoteParsed = x_remoteIP.Split('.');
             byte[] l_ipRemote = new byte[l_ipRemoteParsed.Length];
-            //Check IP fla IP address using IPv4. each byte is 0 to 255.
+            //Check the IP address: each byte is 0 to 255.
             for (byte e = 0; e < l_ipRemoteParsed.Length; e++)
             {
                 if (!byte.TryParse(l_ipRemoteParsed[e], out l_ipRemote[e]))
@@ -105,7 +105,7 @@ namespace DAQ_Tester
             {
                 if (IsConnected)
                 {
-                    m_udp?.Close();  // notice the null-conditional operator ?
+                    m_udp?.Close();
                     IsConnected = false;
                 }
             }
