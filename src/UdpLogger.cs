@@ -14,7 +14,7 @@ namespace DAQ_Tester
     /// </summary>
     public class UdpLogger : Form
     {
-        private IPEndPoint m_riep;
+        private IPEndPoint m_remoteEndPoint;
         private UdpClient m_udp;
         private Thread m_thread;
         private AutoResetEvent m_event;
@@ -68,9 +68,7 @@ namespace DAQ_Tester
                 if (!byte.TryParse(l_ipLocalParsed[e], out l_ipLocal[e]))
                     throw new ArgumentException("UDP Logger Local IP address is invalid (wrong byte)");
             }
-            // Only the validation matters; the endpoint below builds its own address from the
-            // parsed bytes.
-            var m_localIP = new IPAddress(l_ipLocal);
+            var localIP = new IPAddress(l_ipLocal);
             string[] l_ipRemoteParsed = x_remoteIP.Split('.');
             byte[] l_ipRemote = new byte[l_ipRemoteParsed.Length];
             //Check the IP address: each byte is 0 to 255.
@@ -82,11 +80,11 @@ namespace DAQ_Tester
 
             try
             {
-                var localEndPoint = new IPEndPoint(new IPAddress(l_ipLocal), x_port);
+                var localEndPoint = new IPEndPoint(localIP, x_port);
 
                 // Only the remote address is known, not its port, so the receive loop filters
                 // datagrams by address; connecting to port 0 fails on Windows.
-                m_riep = new IPEndPoint(new IPAddress(l_ipRemote), 0);
+                m_remoteEndPoint = new IPEndPoint(new IPAddress(l_ipRemote), 0);
                 m_udp = new UdpClient(localEndPoint);
 
             }
@@ -175,11 +173,11 @@ namespace DAQ_Tester
 
                     try
                     {
-                        IPEndPoint remoteEndPoint = new IPEndPoint(m_riep.Address, 0);
+                        IPEndPoint remoteEndPoint = new IPEndPoint(m_remoteEndPoint.Address, 0);
                         // Blocks until a datagram arrives; every exception, including the one from
                         // closing the socket, is swallowed and the loop rechecks m_stop.
                         Byte[] recv = m_udp.Receive(ref remoteEndPoint);
-                        if (!remoteEndPoint.Address.Equals(m_riep.Address))
+                        if (!remoteEndPoint.Address.Equals(m_remoteEndPoint.Address))
                             continue;
                         string l_returnData = Encoding.ASCII.GetString(recv);
                         // The TextBox may only be touched on the UI thread; Invoke blocks this
