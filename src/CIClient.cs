@@ -89,7 +89,7 @@ namespace DAQ_Tester
             {
                 byteTemp = System.Text.Encoding.ASCII.GetBytes(x_command);
                 // Only SocketException is mapped to false. Any other exception goes to the caller.
-                int sendflag = m_socketCI.Send(byteTemp);
+                m_socketCI.Send(byteTemp);
             }
             catch (SocketException)
             {
@@ -269,7 +269,7 @@ namespace DAQ_Tester
                             delay = (ushort)m_delayBetweenCmd;
 
                         OnLog?.Invoke(command + "\r\n");
-                        Task.Delay((int)delay).Wait();
+                        Task.Delay(delay).Wait();
                         // This skips the pause before the next command, because a delay has just
                         // been run.
                         runDelay = true;
@@ -296,7 +296,6 @@ namespace DAQ_Tester
             }
             catch (ThreadAbortException)
             {
-                ;
             }
             catch (Exception e)
             {
