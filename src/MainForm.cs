@@ -309,10 +309,10 @@ namespace DAQ_Tester
 				// catch shows the error and the buttons stay in the disconnected state.
 				if (butConnect.Text == _butConnect)
 				{
-					// TCP socket data & command
+					// TCP socket data
 					m_daqClient.Connect(txtRemoteIP.Text, txtLocalIP.Text);
 
-					// TCP socket data & command
+					// TCP socket command
 					m_ciClient.Connect(txtRemoteIP.Text, txtLocalIP.Text);
 
 					GuiConnect();
