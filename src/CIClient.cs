@@ -224,7 +224,7 @@ namespace DAQ_Tester
             // This starts true so that the first command is sent without the pause between
             // commands.
             bool runDelay = true;
-            bool opened = false;
+            bool errorStop = false;
             bool userStop = false;
             OnLog?.Invoke("\r\n**** Started Script '" + m_filename + "' ****\r\n");
 
@@ -251,7 +251,7 @@ namespace DAQ_Tester
                         {
                             // This marks an error stop, which suppresses the "End of Script"
                             // message.
-                            opened = true;
+                            errorStop = true;
                             OnLog?.Invoke(string.Format("\r\n**** ERR: No Delay on line {0} in '{1}' ****", l + 1, m_filename));
                             break;
                         }
@@ -259,7 +259,7 @@ namespace DAQ_Tester
                         ushort delay = 0;
                         if (!ushort.TryParse(s[1], out delay))
                         {
-                            opened = true;
+                            errorStop = true;
                             OnLog?.Invoke(string.Format("\r\n**** ERR: Delay (ms) is invalid (wrong Uint16) on line {0} in '{1}' ****", l + 1, m_filename));
                             break;
                         }
@@ -281,7 +281,7 @@ namespace DAQ_Tester
                         if (!Send(command))
                         {
                             OnLog?.Invoke(string.Format("\r\n**** ERR: OCB Error Return Stop on line {0} in '{1}' ****\r\n", l + 1, m_filename));
-                            opened = true;
+                            errorStop = true;
                             break;
                         }
                         runDelay = false;
@@ -299,13 +299,13 @@ namespace DAQ_Tester
             }
             catch (Exception e)
             {
-                opened = true;
+                errorStop = true;
                 OnLog?.Invoke("\r\n**** ERR: CI Run Thread exception '" + e.Message + "' ****\r\n");
             }
 
             if (userStop)
                 OnLog?.Invoke("\r\n**** User Abort Script '" + m_filename + "' ****\r\n");
-            else if (!opened)
+            else if (!errorStop)
                 OnLog?.Invoke("\r\n**** End of Script '" + m_filename + "' ****\r\n");
 
             // A bare CRLF is sent and its reply drained, whether the script ended normally, on an
