@@ -79,24 +79,23 @@ namespace DAQ_Tester.Tests
         public void Click(string x_control) => On(() => { ((Button)Form.Controls[x_control]).PerformClick(); return 0; });
 
         /// <summary>Polls until the control's text holds x_part, for a bounded time.</summary>
-        public void WaitFor(string x_control, string x_part, Form x_form = null)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(_WAIT_MS);
-            while (!Text(x_control, x_form).Contains(x_part))
-            {
-                Assert.True(DateTime.Now < end, "timed out waiting for '" + x_part + "' in " + x_control);
-                Thread.Sleep(50);
-            }
-        }
+        public void WaitFor(string x_control, string x_part, Form x_form = null) =>
+            Poll(() => Text(x_control, x_form).Contains(x_part), "timed out waiting for '" + x_part + "' in " + x_control);
 
         /// <summary>Clicks without waiting, then closes the "Error" message box that the click shows.</summary>
         public void ClickToError(string x_control)
         {
             Form.BeginInvoke((MethodInvoker)(() => ((Button)Form.Controls[x_control]).PerformClick()));
+            Poll(() => On(() => { Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Error"); box?.Close(); return box != null; }),
+                "no error message after clicking " + x_control);
+        }
+
+        private static void Poll(Func<bool> x_done, string x_failure)
+        {
             DateTime end = DateTime.Now.AddMilliseconds(_WAIT_MS);
-            while (!On(() => { Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Error"); box?.Close(); return box != null; }))
+            while (!x_done())
             {
-                Assert.True(DateTime.Now < end, "no error message after clicking " + x_control);
+                Assert.True(DateTime.Now < end, x_failure);
                 Thread.Sleep(50);
             }
         }
